@@ -207,7 +207,7 @@ public sealed class SyncJob : IJob
                 if (processedIds.Count > 0)
                 {
                     var paramsNames = processedIds.Select((_, i) => $"@id{i}").ToList();
-                    var markSql = $"INSERT INTO ONE_ProcessedIds (ChangeLogID) VALUES ({string.Join(", ", paramsNames)})";
+                    var markSql = $"INSERT INTO ONE_ProcessedIds (ChangeLogID) VALUES ({string.Join("), (", paramsNames)})";
                     using var cmd = new SqlCommand(markSql, conn);
                     cmd.CommandTimeout = 30;
                     for (int i = 0; i < processedIds.Count; i++)
