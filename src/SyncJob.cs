@@ -79,7 +79,7 @@ public sealed class SyncJob : IJob
                 var missingDataIds = new List<int>();
 
                 // 1. Fetch data
-                using (var cmd = new SqlCommand($"EXEC two_central_api_changed_data @ThresholdSize, @LastTransactionId", conn))
+                using (var cmd = new SqlCommand("EXEC two_central_api_changed_data @ThresholdSize, @LastTransactionId", conn))
                 {
                     cmd.CommandTimeout = 30;
                     // Passed through to the procedure unchanged; its meaning is set by the
@@ -167,7 +167,7 @@ public sealed class SyncJob : IJob
 
                 if (payloads.Count == 0)
                 {
-                    ConsoleMessage($"No new data to send.", ConsoleColor.DarkGray);
+                    ConsoleMessage("No new data to send.", ConsoleColor.DarkGray);
                 }
                 else
                 {
